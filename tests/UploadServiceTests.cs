@@ -42,25 +42,29 @@ namespace NorveVia.Tests
             return new XElement(Ns + name, value);
         }
 
+        /// <summary>
+        /// Вызывает веб-метод с флагом ошибки и дает его результат
+        /// </summary>
+        private static string Call(string mode, string method, out byte err_flag, params object[] args)
+        {
+            XElement response = Call(mode, method, args);
+            err_flag = Byte.Parse(response.Element(Ns + "err_flag").Value);
+            return response.Element(Ns + method + "Result").Value;
+        }
+
         private static string Upload(string mode, string fName, string text, out byte err_flag)
         {
-            XElement response = Call(mode, "UploadFile", Arg("fName", fName), Arg("data", Convert.ToBase64String(Encoding.UTF8.GetBytes(text))));
-            err_flag = Byte.Parse(response.Element(Ns + "err_flag").Value);
-            return response.Element(Ns + "UploadFileResult").Value;
+            return Call(mode, "UploadFile", out err_flag, Arg("fName", fName), Arg("data", Convert.ToBase64String(Encoding.UTF8.GetBytes(text))));
         }
 
         private static string GetFile(string mode, string fName, out byte err_flag)
         {
-            XElement response = Call(mode, "GetFile", Arg("fName", fName));
-            err_flag = Byte.Parse(response.Element(Ns + "err_flag").Value);
-            return Encoding.UTF8.GetString(Convert.FromBase64String(response.Element(Ns + "GetFileResult").Value));
+            return Encoding.UTF8.GetString(Convert.FromBase64String(Call(mode, "GetFile", out err_flag, Arg("fName", fName))));
         }
 
         private static string RemoveFile(string mode, string fName, out byte err_flag)
         {
-            XElement response = Call(mode, "RemoveFile", Arg("fName", fName));
-            err_flag = Byte.Parse(response.Element(Ns + "err_flag").Value);
-            return response.Element(Ns + "RemoveFileResult").Value;
+            return Call(mode, "RemoveFile", out err_flag, Arg("fName", fName));
         }
 
         private static XElement UploadMulti(string mode, string[] fNames, string[] texts)
