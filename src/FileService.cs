@@ -76,9 +76,9 @@ namespace NorveVia
                 } while (File.Exists(loc));
                 if (!IsInsideBase(basePrimaryPath, loc))
                     throw new ArgumentException("Недопустимое имя файла", "fName");
-                file = File.Create(loc);
+                file = new FileStream(loc, FileMode.CreateNew);
                 int len = (data == null) ? 0 : data.Length;
-                file.Write(data, 0, len);
+                file.Write(data ?? new byte[0], 0, len);
                 err_flag = 0;
                 // Сдвигаем установки, чтобы в результате избавиться от главных 
                 // путей.

@@ -46,6 +46,7 @@ namespace NorveVia
         /// <param name="err_flag">Флаг ошибки</param>
         public static string UploadFile(string fileName, byte[] bytes, out byte err_flag)
         {
+            string fullName = null;
             try
             {
                 var names = fileName.Trim(new[] { '\\' }).Split(new[] { '\\' });
@@ -56,7 +57,7 @@ namespace NorveVia
                     // временный файл не грузим
                     return "tmp.tmp";
                 }
-                string fullName = SaveTempFile(name, bytes);
+                fullName = SaveTempFile(name, bytes);
                 var connectionParams = new Keysystems.WCF.Common.ConnectionParams(WcfServiceUrl);
                 string userName = "";
                 if (names.Length >= 2)
@@ -78,8 +79,6 @@ namespace NorveVia
 
                     string result = svc.UploadFile(fullName, true, false);
 
-                    File.Delete(fullName);
-
                     return result;
                 }
             }
@@ -90,6 +89,11 @@ namespace NorveVia
                 err_flag = 1;
 
                 return ex.Message;
+            }
+            finally
+            {
+                if (fullName != null)
+                    File.Delete(fullName);
             }
         }
 
@@ -123,11 +127,11 @@ namespace NorveVia
         private static string SaveTempFile(string fileName, byte[] data)
         {
             string fullName = MakeTempFile(fileName);
-            using (var file = File.Create(fullName))
+            using (var file = new FileStream(fullName, FileMode.CreateNew))
             {
                 int len = (data == null) ? 0 : data.Length;
 
-                file.Write(data, 0, len);
+                file.Write(data ?? new byte[0], 0, len);
 
                 file.Close();
             }
