@@ -16,9 +16,7 @@ namespace NorveVia
         /// <returns></returns>
         public static string GetSetting(string optionName)
         {
-            object appSection = HttpContext.Current.GetSection("appSettings");
-
-            NameValueCollection appSettings = (NameValueCollection)appSection;
+            NameValueCollection appSettings = (NameValueCollection)HttpContext.Current.GetSection("appSettings");
 
             if (appSettings == null)
             {
@@ -29,9 +27,9 @@ namespace NorveVia
                 throw new Exception(error);
             }
 
-            string[] theDirs = appSettings.GetValues(optionName);
+            string[] values = appSettings.GetValues(optionName);
 
-            if (theDirs == null || theDirs.Length == 0)
+            if (values == null || values.Length == 0)
             {
                 string error = string.Format("Неверный файл конфигурации. Отсутствует настройка {0}", optionName);
 
@@ -40,7 +38,7 @@ namespace NorveVia
                 throw new Exception(error);
             }
 
-            return theDirs[0];
+            return values[0];
         }
     }
 }
