@@ -154,7 +154,7 @@ namespace NorveVia
         {
             string uri = HttpContext.Current.Request.Url.AbsoluteUri;
             string[] rootUrls = uri.Split('/');
-            rootUrls[rootUrls.Length - 1] = "uploads";
+            rootUrls[rootUrls.Length - 1] = Utils.UPLOADS_DIR;
             return String.Join("/", rootUrls);
         }
 
@@ -176,9 +176,9 @@ namespace NorveVia
                     {
                         fName = fName.Substring(rootUrl.Length + 1).Trim('\\', '/');
                     }
-                    if (fName.StartsWith("uploads", StringComparison.InvariantCultureIgnoreCase))
+                    if (fName.StartsWith(Utils.UPLOADS_DIR, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        fName = fName.Substring(("uploads").Length + 1, fName.Length - (("uploads").Length + 1));
+                        fName = fName.Substring(Utils.UPLOADS_DIR.Length + 1);
                     }
 
                     string basePrimaryPath = GetBasePrimaryPath();
@@ -219,9 +219,9 @@ namespace NorveVia
 
             try
             {
-                if (fName.StartsWith("uploads", StringComparison.InvariantCultureIgnoreCase))
+                if (fName.StartsWith(Utils.UPLOADS_DIR, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    fName = fName.Substring(("uploads").Length + 1, fName.Length - (("uploads").Length + 1));
+                    fName = fName.Substring(Utils.UPLOADS_DIR.Length + 1);
                 }
 
                 string basePrimaryPath = GetBasePrimaryPath();
