@@ -77,9 +77,7 @@ namespace NorveVia
                 {
                     svc.Credentials = credentials;
 
-                    string result = svc.UploadFile(fullName, true, false);
-
-                    return result;
+                    return svc.UploadFile(fullName, true, false);
                 }
             }
             catch (Exception ex)
@@ -191,7 +189,7 @@ namespace NorveVia
         public static byte[] GetFile(string fileName, out byte err_flag)
         {
             fileName = fileName.Trim(new[] { '\\', '/' });
-            string[] names = fileName.Trim(new[] { '\\', '/' }).Split(new[] { '\\' });
+            string[] names = fileName.Split(new[] { '\\' });
             string name = names[names.Length - 1];
             var connectionParams = new Keysystems.WCF.Common.ConnectionParams(WcfServiceUrl);
             string targetFile = MakeTempFile(name);
